@@ -249,7 +249,8 @@ namespace NorvaRen
         void Poll()
         {
             // The whole file is read again on each tick, so every handler here runs again for
-            // lines it has already seen. Repeated "stepdone" lines would add duplicate results.
+            // lines it has already seen; the results are rebuilt from it each time.
+            stepResults.Clear();
             foreach (var m in ReadStatus(statusFile))
             {
                 string t = S(m, "t");
