@@ -199,16 +199,14 @@ try {
 
     $finished = Get-Date
     $span = $finished - $started
+    New-Item -ItemType Directory -Force -Path $OutputRoot | Out-Null
+    $stamp = $started.ToString('yyyyMMdd-HHmm')
     $done = [ordered]@{
-        t = 'done'; html = ''; json = ''
+        t = 'done'; html = Join-Path $OutputRoot "tuneup-$stamp.html"; json = Join-Path $OutputRoot "tuneup-$stamp.json"
         durationText = '{0} min {1} s' -f [math]::Floor($span.TotalMinutes), $span.Seconds
         cleaned = Format-Size $cleaned; freeBefore = Format-Size $freeBefore; freeAfter = Format-Size (Get-Free)
         startupOff = @($startupOff)
     }
-    New-Item -ItemType Directory -Force -Path $OutputRoot | Out-Null
-    $stamp = $started.ToString('yyyyMMdd-HHmm')
-    $done.json = Join-Path $OutputRoot "tuneup-$stamp.json"
-    $done.html = Join-Path $OutputRoot "tuneup-$stamp.html"
     $report = [ordered]@{
         tool = 'Elvelix TrueTest Tune-up'; computer = $env:COMPUTERNAME
         started = $started.ToString('s'); finished = $finished.ToString('s'); durationText = $done.durationText
