@@ -3,6 +3,10 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
+// The winget job tests set PATH and WINGET_CATALOG for the whole process, which the other
+// tests' child processes inherit.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NorvaRen.Tests
 {
     public class WingetRuleTests
