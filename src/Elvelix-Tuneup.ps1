@@ -103,11 +103,10 @@ function Step-Temp {
 }
 
 function Step-Browser {
-    $dirs = @()
-    foreach ($b in 'Google\Chrome', 'Microsoft\Edge', 'BraveSoftware\Brave-Browser') {
-        $dirs += @(Get-ChildItem -Path (Join-Path $env:LOCALAPPDATA "$b\User Data\*\Cache") -Directory -Force -ErrorAction SilentlyContinue | ForEach-Object FullName)
-    }
-    $dirs += @(Get-ChildItem -Path (Join-Path $env:LOCALAPPDATA 'Mozilla\Firefox\Profiles\*\cache2') -Directory -Force -ErrorAction SilentlyContinue | ForEach-Object FullName)
+    $dirs = @(foreach ($cache in 'Google\Chrome\User Data\*\Cache', 'Microsoft\Edge\User Data\*\Cache',
+            'BraveSoftware\Brave-Browser\User Data\*\Cache', 'Mozilla\Firefox\Profiles\*\cache2') {
+        Get-ChildItem -Path (Join-Path $env:LOCALAPPDATA $cache) -Directory -Force -ErrorAction SilentlyContinue | ForEach-Object FullName
+    })
     if ($dirs.Count -eq 0) { return Result 'skipped' 'No browser cache found' 0 }
     Cleaned (Remove-OldFiles $dirs 0)
 }
