@@ -286,7 +286,7 @@ namespace NorvaRen
             TitleText.Text = "App updates finished";
             SubText.Text = summary + " · took " + (DateTime.Now - started).ToString(@"m\ \m\i\n\ s\ \s");
 
-            string path = "";
+            string path = "", saveError = "";
             try
             {
                 Directory.CreateDirectory(reportsRoot);
@@ -305,9 +305,9 @@ namespace NorvaRen
                 };
                 File.WriteAllText(path, Json.Serialize(doc));
             }
-            catch { path = ""; }
+            catch (Exception ex) { path = ""; saveError = ex.Message; }
 
-            FooterNote.Text = path != "" ? "Saved: " + Path.GetFileName(path) + " in All reports" : "";
+            FooterNote.Text = path != "" ? "Saved: " + Path.GetFileName(path) + " in All reports" : "Results not saved: " + saveError;
             FooterButtons.Children.Clear();
             FooterButtons.Children.Add(Btn("Close", "BaseButton", Close, false));
         }
