@@ -39,7 +39,7 @@ namespace NorvaRen
         readonly Stopwatch clock = new Stopwatch();
 
         Process proc;
-        string statusFile, htmlPath, jsonPath;
+        string statusFile, startupFile, htmlPath, jsonPath;
         bool running;
 
         public string SavedHtml { get { return htmlPath; } }
@@ -66,6 +66,10 @@ namespace NorvaRen
                 // left as they are.
                 if (running) Kill();
                 timer.Stop();
+                // The process handle and the run's temp files are released when the window closes.
+                proc?.Dispose();
+                foreach (var f in new[] { statusFile, startupFile })
+                    if (f != null) try { File.Delete(f); } catch { }
             };
         }
 
@@ -210,11 +214,11 @@ namespace NorvaRen
             string args = "-Run -Steps " + string.Join(",", keys) + " -StatusFile \"" + statusFile + "\" -OutputRoot \"" + reportsRoot + "\"";
             if (disabled.Count > 0)
             {
-                var f = Path.Combine(Path.GetTempPath(), "truetest-startup-" + Guid.NewGuid().ToString("N") + ".txt");
+                startupFile = Path.Combine(Path.GetTempPath(), "truetest-startup-" + Guid.NewGuid().ToString("N") + ".txt");
                 // The IDs are written one per line in UTF-8 without a BOM, and only the file's
                 // path goes on the command line.
-                File.WriteAllLines(f, disabled, new UTF8Encoding(false));
-                args += " -DisableStartupFile \"" + f + "\"";
+                File.WriteAllLines(startupFile, disabled, new UTF8Encoding(false));
+                args += " -DisableStartupFile \"" + startupFile + "\"";
             }
 
             var table = Table(-1, -1.4, 90);
