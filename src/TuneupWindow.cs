@@ -54,14 +54,14 @@ namespace NorvaRen
             Body.Content = T("Checking this PC...", 14, DimB);
             FooterButtons.Children.Add(Btn("Cancel", "DarkButton", Close));
             timer.Tick += (s, e) => Poll();
-            Loaded += async (s2, e2) => await LoadPlan();
-            Closing += (s3, e3) =>
+            Loaded += async (s, e) => await LoadPlan();
+            Closing += (s, e) =>
             {
                 // Closing while a run is active asks first. Unless the answer is Yes, the close is
                 // cancelled and the script keeps running.
                 if (running && MessageBox.Show(this, "Stop the Tune-up? Steps already finished stay done.",
                         "Elvelix TrueTest", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-                { e3.Cancel = true; return; }
+                { e.Cancel = true; return; }
                 // The script is killed only after the user agrees, so steps it has finished are
                 // left as they are.
                 if (running) Kill();

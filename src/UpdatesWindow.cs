@@ -250,9 +250,9 @@ namespace NorvaRen
                         // Quotes are stripped because the id is wrapped in quotes on the winget
                         // command line; a quote inside it would end the argument early. A null id
                         // becomes an empty string.
-                        string a2 = (a.Id ?? "").Replace("\"", "");
+                        string id = (a.Id ?? "").Replace("\"", "");
                         var exit = await Task.Run(() => Winget.Run(winget,
-                            "upgrade --id \"" + a2 + "\" --exact --silent --accept-package-agreements "
+                            "upgrade --id \"" + id + "\" --exact --silent --accept-package-agreements "
                             + "--accept-source-agreements --disable-interactivity", 20 * 60 * 1000,
                             ProcessPriorityClass.BelowNormal));
                         code = exit.Item1;

@@ -73,10 +73,10 @@ namespace NorvaRen
 
         public static string Find()
         {
-            var exeOnPath = Environment.GetEnvironmentVariable("PATH") ?? "";
+            var path = Environment.GetEnvironmentVariable("PATH") ?? "";
             // PATH entries may hold environment variables or be malformed; each is expanded and
             // bad ones are skipped by the catch.
-            foreach (var dir in exeOnPath.Split(';'))
+            foreach (var dir in path.Split(';'))
             {
                 try
                 {
