@@ -117,8 +117,7 @@ namespace NorvaRen
 
             for (int i = 0; i < Steps.Length; i++)
             {
-                var (key, name, plainDesc) = Steps[i];
-                var desc = plainDesc;
+                var (key, name, desc) = Steps[i];
                 if (key == "Ssd" && !isSsd) desc = "C: is a hard disk, so this step will be skipped (no defrag)";
                 var check = Check(name, desc, true);
                 if (key == "BigDownloads")
@@ -227,7 +226,7 @@ namespace NorvaRen
             {
                 var name = Steps.First(s => s.Key == keys[i]).Name;
                 var mark = T("Waiting", 13, DimB);
-                var spin = new ContentControl { };
+                var spin = new ContentControl();
                 var statusWrap = new StackPanel { Orientation = Orientation.Horizontal, Children = { spin, mark } };
                 var size = new TextBlock { FontSize = 13.5, Foreground = TextB, TextAlignment = TextAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
                 runRows[keys[i]] = (mark, spin, size);
@@ -276,7 +275,7 @@ namespace NorvaRen
                         row.Spin.Content = null;
                         row.Mark.Text = S(m, "detail");
                         row.Mark.Foreground = status == "failed" ? RedB : status == "skipped" ? DimB : status == "listed" ? AmberB : GreenB;
-                        row.Size.Text = (S(m, "size").Length > 0 ? S(m, "size") : "-");
+                        row.Size.Text = S(m, "size").Length > 0 ? S(m, "size") : "-";
                     }
                     // Results are kept in the order the script reports them, not the order of
                     // Steps, and the report table uses this order. Lines whose key has no row are

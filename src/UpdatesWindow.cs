@@ -122,7 +122,7 @@ namespace NorvaRen
                 var name = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                 name.Children.Add(T(a.Name, 13.5, blocked || hold ? DimB : TextB, false, true));
                 if (hold) name.Children.Add(T("Accounting / business software: update only with the customer",
-                                              12, Br("#F8C800"), false, true));
+                                              12, AmberB, false, true));
                 var version = T(a.Version + " → " + a.Available, 13, blocked || hold ? DimB : TextB, false, true);
                 Border pill = a.Policy == UpdatePolicy.Auto     ? Pill("Auto", "#0E3A24", "#5BE08F")
                             : a.Policy == UpdatePolicy.Ask      ? Pill("Ask", "#24324F", "#B9C5DD")
@@ -255,7 +255,7 @@ namespace NorvaRen
                             "upgrade --id \"" + id + "\" --exact --silent --accept-package-agreements "
                             + "--accept-source-agreements --disable-interactivity", 20 * 60 * 1000,
                             ProcessPriorityClass.BelowNormal));
-                        code = exit.Item1;
+                        code = exit.code;
                         result = code == 0 ? "done" : "failed";
                         // An exit code of -1 is read as the timeout; any other non-zero code is
                         // turned into text by Winget.Describe.

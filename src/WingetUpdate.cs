@@ -34,7 +34,7 @@ namespace NorvaRen
         {
             // A null id or name becomes an empty string here, so the combined text is always safe
             // to match.
-            var n = (id + " " + name);
+            var n = id + " " + name;
             // Self-updating wins over every other rule, then Hold, then Auto, so a package
             // matching both Hold and Auto is held; anything unmatched falls to Ask.
             if (SelfUpdating.IsMatch(id ?? "") || Regex.IsMatch(n, "elvelix", RegexOptions.IgnoreCase)) return UpdatePolicy.SelfUpdating;
@@ -46,7 +46,7 @@ namespace NorvaRen
         /// <summary>Running instances that would need closing before the update can replace their files.</summary>
         public static Process[] RunningProcesses(AppUpdate app)
         {
-            var hay = (app.Id + " " + app.Name);
+            var hay = app.Id + " " + app.Name;
             var names = ProcessMap
                 .Where(m => Regex.IsMatch(hay, m.Pattern, RegexOptions.IgnoreCase))
                 .SelectMany(m => m.Processes);
@@ -55,7 +55,7 @@ namespace NorvaRen
                 // With no ProcessMap row matching, the first word of the name (a letter then at
                 // least two letters, digits or '+') is tried as a process name, e.g. "Audacity 3"
                 // gives "Audacity".
-                var m = Regex.Match((app.Name ?? ""), @"^[A-Za-z][A-Za-z0-9+]{2,}");
+                var m = Regex.Match(app.Name ?? "", @"^[A-Za-z][A-Za-z0-9+]{2,}");
                 if (m.Success) names = new[] { m.Value };
             }
             var found = new List<Process>();
